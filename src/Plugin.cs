@@ -60,7 +60,7 @@ public sealed class Plugin : BaseUnityPlugin
             openWindow = BindWindow("Open");
             closeWindow = BindWindow("Close");
             receiver = IdleProtocol.Detect(typeof(CharacterCustomization));
-            if (receiver == IdleReceiver.None) Logger.LogWarning("No compatible native idle RPC found. Selections will animate locally.");
+            if (receiver == IdleReceiver.Unavailable) Logger.LogWarning("No compatible native idle RPC found. Selections will animate locally.");
 
             GameObject windowObject = new("Scout Expressions");
             windowObject.SetActive(false);

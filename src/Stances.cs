@@ -27,7 +27,7 @@ internal static class Stances
         if (!Ready(scout) || index < 0 || index >= Count(scout))
             return "Skipped selection because the scout or idle range changed.";
         // Outside an online room, or with no compatible RPC, only the local animation changes.
-        if (!PhotonNetwork.InRoom || PhotonNetwork.OfflineMode || receiver == IdleReceiver.None)
+        if (!PhotonNetwork.InRoom || PhotonNetwork.OfflineMode || receiver == IdleReceiver.Unavailable)
         {
             scout.refs.animations.SetIdle(index);
             return $"Applied idle {index} locally.";

@@ -1,0 +1,84 @@
+using System;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace ScoutExpressions.Tests;
+
+public class RuleTests
+{
+    [Fact]
+    public void WheelGeometryHitsSectorsClockwiseFromTheTopOutsideTheDeadZone()
+    {
+        Assert.Equal(-1, WheelGeometry.Hit(10, 0, 10, 8));
+        Assert.Equal(2, WheelGeometry.Hit(10.01f, 0, 10, 8));
+        float[][] points = { new[] { 0f, 1f }, new[] { 1f, 1f }, new[] { 1f, 0f }, new[] { 1f, -1f }, new[] { 0f, -1f }, new[] { -1f, -1f }, new[] { -1f, 0f }, new[] { -1f, 1f } };
+        for (int sector = 0; sector < 8; sector++) Assert.Equal(sector, WheelGeometry.Hit(points[sector][0], points[sector][1], .5f, 8));
+        Assert.Equal(0, WheelGeometry.Hit(-0.41f, 1, .5f, 8));
+        Assert.Equal(7, WheelGeometry.Hit(-0.42f, 1, .5f, 8));
+        Assert.Equal(3, WheelGeometry.Hit(1, -1, .5f, 4));
+        Assert.Equal(-1, WheelGeometry.Hit(0, -1, .5f, 4));
+        Assert.Equal(-1, WheelGeometry.Hit(-1, 0, .5f, 4));
+    }
+
+    private sealed class Both
+    {
+        [PunRPC] private void SetCharacterIdle_RPC(int idle) { }
+        [PunRPC] private void SetCharacterIdle_RPC(int idle, PhotonMessageInfo info) { }
+    }
+
+    private sealed class Unmarked { public void SetCharacterIdle_RPC(int idle) { } }
+
+    private sealed class Returning { [PunRPC] public int SetCharacterIdle_RPC(int idle) => idle; }
+
+    [Fact]
+    public void IdleProtocolPrefersMessageInfoAndIgnoresUnmarkedOrReturningMethods()
+    {
+        Assert.Equal(IdleReceiver.WithMessageInfo, IdleProtocol.Detect(typeof(Both)));
+        Assert.Equal(IdleReceiver.Standard, IdleProtocol.Detect(typeof(CharacterCustomization)));
+        Assert.Equal(IdleReceiver.Unavailable, IdleProtocol.Detect(typeof(Unmarked)));
+        Assert.Equal(IdleReceiver.Unavailable, IdleProtocol.Detect(typeof(Returning)));
+    }
+
+    /// <summary>Two passes of one frame: a 100-pixel square of the given pixels, over black and over white.</summary>
+    private static (Color32[] dark, Color32[] light) Passes(Color32 overBlack, Color32 overWhite)
+    {
+        var dark = new Color32[PortraitTile.CaptureSize * PortraitTile.CaptureSize];
+        var light = new Color32[dark.Length];
+        for (int i = 0; i < dark.Length; i++)
+        {
+            bool inside = i % 512 is >= 206 and < 306 && i / 512 is >= 206 and < 306;
+            dark[i] = inside ? overBlack : new Color32(0, 0, 0, 255);
+            light[i] = inside ? overWhite : new Color32(255, 255, 255, 255);
+        }
+        return (dark, light);
+    }
+
+    [Fact]
+    public void PortraitTileRecoversAlphaAndColourFromTwoPasses()
+    {
+        // (200, 100, 50) at alpha 128 gives (100, 50, 25) over black and (227, 177, 152) over white.
+        (Color32[] dark, Color32[] light) = Passes(new Color32(100, 50, 25, 255), new Color32(227, 177, 152, 255));
+        Color32[] icon = PortraitTile.Compose(dark, light, 2, out ulong fingerprint);
+        Color32 recovered = dark[256 * 512 + 256];
+        Assert.Equal(new byte[] { 199, 99, 49, 128 }, new[] { recovered.r, recovered.g, recovered.b, recovered.a });
+        Assert.Equal(default, dark[0]);
+        Assert.Equal(PortraitTile.IconSize * PortraitTile.IconSize, icon.Length);
+        Assert.Contains(icon, pixel => pixel.a > 0);
+        PortraitTile.Compose(Passes(new Color32(100, 50, 26, 255), new Color32(227, 177, 153, 255)).dark, light, 2, out ulong other);
+        Assert.NotEqual(fingerprint, other);
+    }
+
+    [Fact]
+    public void PortraitTileFallsBackToOnePassAndRejectsAnEmptyForeground()
+    {
+        (Color32[] dark, _) = Passes(new Color32(3, 2, 4, 255), default);
+        Assert.Throws<InvalidOperationException>(() => PortraitTile.Compose(dark, (Color32[])dark.Clone(), 0, out _));
+        (dark, _) = Passes(new Color32(30, 20, 10, 255), default);
+        PortraitTile.Compose(dark, (Color32[])dark.Clone(), 0, out _);
+        Assert.Equal(new byte[] { 30, 20, 10, 255 }, new[] { dark[256 * 512 + 256].r, dark[256 * 512 + 256].g, dark[256 * 512 + 256].b, dark[256 * 512 + 256].a });
+        Assert.Equal(0, dark[0].a);
+        var error = Assert.Throws<InvalidOperationException>(() => PortraitTile.Compose(new Color32[512 * 512], new Color32[512 * 512], 5, out _));
+        Assert.StartsWith("Portrait slot 5: 0/262144 foreground pixels", error.Message);
+    }
+}
