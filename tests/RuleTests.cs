@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
 using Photon.Pun;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
 using Xunit;
+using Zorro.Core.CLI;
+using Zorro.UI.Modal;
 
 namespace ScoutExpressions.Tests;
 
@@ -80,5 +87,91 @@ public class RuleTests
         Assert.Equal(0, dark[0].a);
         var error = Assert.Throws<InvalidOperationException>(() => PortraitTile.Compose(new Color32[512 * 512], new Color32[512 * 512], 5, out _));
         Assert.StartsWith("Portrait slot 5: 0/262144 foreground pixels", error.Message);
+    }
+
+    private static void Focus<T>(Func<T, bool> focus) where T : Component
+    {
+        var field = new GameObject("Name field").AddComponent<T>();
+        focus(field);
+        EventSystem.current.SetSelectedGameObject(field.gameObject);
+    }
+
+    [Fact]
+    public void TryOpenNamesWhatBlocksTheWheel()
+    {
+        var blockers = new (string reason, Action block)[]
+        {
+            ("no active mouse", () => InputSystem.RemoveDevice(Mouse.current)),
+            ("local scout is unavailable, incapacitated or not locally controlled", () => Character.localCharacter.data.passedOut = true),
+            ("game UI is unavailable", () => UnityEngine.Object.Destroy(GUIManager.instance.gameObject)),
+            ("game is unfocused or loading", () => LoadingScreenHandler.loading = true),
+            ("vanilla wheel is open", () => GUIManager.instance.emoteWheel.SetActive(true)),
+            ("vanilla wheel is open", () => GUIManager.instance.backpackWheel.gameObject.SetActive(true)),
+            ("pause, console or modal is open", () => DebugUIHandler.IsOpen = true),
+            ("pause, console or modal is open", () => Modal.IsOpen = true),
+            ("open menu MenuWindow", () => new GameObject("Map").AddComponent<MenuWindow>().Open()),
+            ("text field has keyboard focus", () => Focus<TMP_InputField>(field => field.isFocused = true)),
+            ("text field has keyboard focus", () => Focus<InputField>(field => field.isFocused = true)),
+            ("PEAK is using the cursor or blocking gameplay input", () =>
+            {
+                GUIManager.instance.enabled = false;
+                GUIManager.instance.windowShowingCursor = true;
+            }),
+        };
+        foreach ((string reason, Action block) in blockers)
+        {
+            using var game = new Game();
+            block();
+            game.Key(Key.T, true);
+            Assert.Contains("Wheel blocked: " + reason + ".", game.Log);
+            Assert.Null(game.Wheel);
+        }
+
+        using var open = new Game();
+        Focus<TMP_InputField>(field => field.isFocused = false);
+        open.Key(Key.T, true);
+        Assert.True(open.Wheel);
+    }
+
+    [Fact]
+    public void StancesApplySkipsIdlesOutOfRangeAndScoutsThatAreNotReady()
+    {
+        using var game = new Game();
+        Character scout = Character.localCharacter;
+        const string changed = "Skipped selection because the scout or idle range changed.";
+        Assert.Equal(changed, Stances.Apply(scout, -1, IdleReceiver.Standard));
+        scout.refs.customization.maxIdles = 3;
+        Assert.Equal(changed, Stances.Apply(scout, 3, IdleReceiver.Standard));
+        scout.isBot = true;
+        Assert.Equal(changed, Stances.Apply(scout, 1, IdleReceiver.Standard));
+        scout.isBot = false;
+        scout.refs.view.Owner = null;
+        Assert.Equal(changed, Stances.Apply(scout, 1, IdleReceiver.Standard));
+        scout.refs.view.Owner = PhotonNetwork.LocalPlayer;
+        PhotonNetwork.CreateRoom("test");
+        scout.refs.view.ViewID = 0;
+        Assert.Equal("Skipped selection because the local scout's network view is not ready.", Stances.Apply(scout, 1, IdleReceiver.Standard));
+        Assert.Equal("Applied idle 1 locally.", Stances.Apply(scout, 1, IdleReceiver.Unavailable));
+        Assert.Empty(PhotonNetwork.BufferedRPCs);
+    }
+
+    [Fact]
+    public void FaceMaterialsSwapOnlyMatchingTexturesOnceARenderer()
+    {
+        using var game = new Game();
+        CustomizationRefs live = Character.localCharacter.refs.customization.refs, face = PassportManager.instance.dummy.refs;
+        var scarf = new Material(face.accessoryRenderer.sharedMaterial);
+        scarf.SetTexture("_MainTex", new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "Scarf" });
+        face.accessoryRenderer.sharedMaterials = new[] { scarf };
+        face.EyeRenderers = new[] { face.EyeRenderers[0], face.EyeRenderers[0] };
+        var owned = new HashSet<Material>();
+        Assert.Equal("eye=scout/Scout/Face/Eyes, mouth=scout/Scout/Face/Mouth, accessory=passport/Passport/Face/Scarf.", PortraitFaceMaterials.Apply(face, live, owned));
+        Assert.Equal(2, owned.Count);
+        Assert.Contains(face.mouthRenderer.sharedMaterial, owned);
+        Assert.NotSame(live.mouthRenderer.sharedMaterial, face.mouthRenderer.sharedMaterial);
+        Assert.Same(scarf, face.accessoryRenderer.sharedMaterial);
+        var block = new MaterialPropertyBlock();
+        face.mouthRenderer.GetPropertyBlock(block, 0);
+        Assert.False(block.isEmpty);
     }
 }
