@@ -214,8 +214,8 @@ public sealed class Camera : Behaviour
     }
 }
 
-public enum LightType { Spot, Directional, Point }
-public enum LightShadows { None, Hard, Soft }
+public enum LightType { Spot, Point }
+public enum LightShadows { None, Hard }
 
 public sealed class Light : Behaviour
 {
@@ -226,8 +226,8 @@ public sealed class Light : Behaviour
     public LightShadows shadows { get; set; }
 }
 
-public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+public enum AnimatorControllerParameterType { Float = 1 }
+public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
 
 public sealed class AnimatorControllerParameter
 {
@@ -269,7 +269,7 @@ public sealed class Rigidbody : Component
     public bool detectCollisions { get; set; } = true;
 }
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+public enum RenderMode { ScreenSpaceOverlay }
 
 public sealed class Canvas : Behaviour
 {

@@ -2,7 +2,7 @@
 // pipeline only, so no pipeline asset is ever current.
 namespace UnityEngine.Rendering;
 
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+public enum ShadowCastingMode { On, ShadowsOnly }
 
 public class RenderPipelineAsset : Object
 {

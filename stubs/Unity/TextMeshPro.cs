@@ -5,8 +5,8 @@ using UnityEngine.UI;
 namespace TMPro;
 
 public enum TextAlignmentOptions { Center = 514 }
-public enum TextWrappingModes { NoWrap, Normal }
-public enum TextOverflowModes { Overflow, Ellipsis }
+public enum TextWrappingModes { Normal }
+public enum TextOverflowModes { Ellipsis }
 public enum FontStyles { Normal }
 
 public class TMP_Asset : Object
