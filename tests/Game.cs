@@ -21,7 +21,7 @@ internal sealed class Game : IDisposable
 
     public Game(string folder = null, params string[] otherPlugins)
     {
-        Folder = folder ?? Directory.CreateTempSubdirectory().FullName;
+        Folder = folder ?? NewFolder();
         Paths.ConfigPath = Folder;
         System.Console.SetOut(log);
         Level.Load();
@@ -31,6 +31,9 @@ internal sealed class Game : IDisposable
     }
 
     public string Folder { get; }
+
+    /// <summary>An empty config folder beside the test build.</summary>
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "config", Guid.NewGuid().ToString("N"))).FullName;
     public string ConfigFile => Path.Combine(Folder, "IxriVik.ScoutExpressions.cfg");
     public BaseUnityPlugin Plugin { get; }
     public string Log => log.ToString();

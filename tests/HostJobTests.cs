@@ -44,7 +44,7 @@ public class HostJobTests
             Assert.Null(off.Wheel);
         }
 
-        string folder = Directory.CreateTempSubdirectory().FullName;
+        string folder = Game.NewFolder();
         File.WriteAllText(Path.Combine(folder, "IxriVik.ScoutExpressions.cfg"), "[Controls]\nEnableController = true\n");
         using var game = new Game(folder);
         Gamepad pad = Gamepad.current;

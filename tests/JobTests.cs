@@ -45,7 +45,7 @@ public class JobTests
     [Fact]
     public void SetUpErrorDisablesThePlugin()
     {
-        string folder = Directory.CreateTempSubdirectory().FullName;
+        string folder = Game.NewFolder();
         // A folder where the config file should be makes binding fail.
         Directory.CreateDirectory(Path.Combine(folder, "IxriVik.ScoutExpressions.cfg"));
         using var game = new Game(folder);
@@ -94,7 +94,7 @@ public class JobTests
     [Fact]
     public void BadHighlightGivesTheDefaultColour()
     {
-        string folder = Directory.CreateTempSubdirectory().FullName;
+        string folder = Game.NewFolder();
         File.WriteAllText(Path.Combine(folder, "IxriVik.ScoutExpressions.cfg"), "[Appearance]\nHighlight = #zzz\n");
         using var game = new Game(folder);
         game.Aim(200, 0);

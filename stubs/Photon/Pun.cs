@@ -59,14 +59,17 @@ public sealed class PhotonView : MonoBehaviour
     public void RPC(string methodName, RpcTarget target, params object[] parameters)
     {
         if (target == RpcTarget.AllBuffered) PhotonNetwork.Buffer(ViewID, methodName, parameters);
+        // The first [PunRPC] method of that name on each script that takes these values, or these and a PhotonMessageInfo.
+        bool Takes(ParameterInfo[] wanted, bool withInfo) =>
+            wanted.Length == parameters.Length + (withInfo ? 1 : 0) && (!withInfo || wanted[parameters.Length].ParameterType == typeof(PhotonMessageInfo));
         foreach (MonoBehaviour script in GetComponents<MonoBehaviour>())
             foreach (MethodInfo method in script.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                ParameterInfo[] wanted = method.GetParameters();
-                object[] arguments = wanted.Length == parameters.Length + 1 && wanted[parameters.Length].ParameterType == typeof(PhotonMessageInfo)
-                    ? parameters.Append(new PhotonMessageInfo()).ToArray() : parameters;
-                if (method.Name == methodName && method.IsDefined(typeof(PunRPC)) && wanted.Length == arguments.Length)
-                    method.Invoke(script, arguments);
+                if (method.Name != methodName || !method.IsDefined(typeof(PunRPC))) continue;
+                bool withInfo = Takes(method.GetParameters(), true);
+                if (!withInfo && !Takes(method.GetParameters(), false)) continue;
+                method.Invoke(script, withInfo ? parameters.Append(new PhotonMessageInfo()).ToArray() : parameters);
+                break;
             }
     }
 }
