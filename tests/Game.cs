@@ -40,6 +40,8 @@ internal sealed class Game : IDisposable
     public int Idle => Character.localCharacter.refs.animations.idle;
     public Canvas Wheel => Resources.FindObjectsOfTypeAll<Canvas>().FirstOrDefault(canvas => canvas.gameObject.activeInHierarchy);
 
+    public Color Selection => Wheel.GetComponentsInChildren<RawImage>(false).Single(image => image.name == "Selection").color;
+
     /// <summary>The shown slots' labels, then the highlighted title or null.</summary>
     public (string[] labels, string title) Shown
     {

@@ -3,13 +3,15 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Xunit;
 
 namespace ScoutExpressions.Tests;
 
 public class JobTests
 {
+    /// <summary>The selected sector's colour: the wheel's cream mixed with the highlight.</summary>
+    private static Color Selection(Color32 highlight) => Color.Lerp(new Color32(247, 232, 196, 255), highlight, .48f);
+
     [Fact]
     public void LoadWritesTheConfigAndReadsEditsAtTheNextStart()
     {
@@ -35,8 +37,7 @@ public class JobTests
         Assert.Equal("Confident", game.Shown.title);
         game.Pointer(200, 0);
         Assert.Equal("Steady", game.Shown.title);
-        Color expected = Color.Lerp(new Color32(247, 232, 196, 255), new Color32(0x20, 0x50, 0xF0, 255), .48f);
-        Assert.Equal(expected, game.Wheel.GetComponentsInChildren<RawImage>(false).Single(image => image.name == "Selection").color);
+        Assert.Equal(Selection(new Color32(0x20, 0x50, 0xF0, 255)), game.Selection);
         game.Key(Key.Y, false);
         Assert.Equal(2, game.Idle);
         Assert.DoesNotContain("Applied idle", game.Log);
@@ -98,8 +99,7 @@ public class JobTests
         File.WriteAllText(Path.Combine(folder, "IxriVik.ScoutExpressions.cfg"), "[Appearance]\nHighlight = #zzz\n");
         using var game = new Game(folder);
         game.Aim(200, 0);
-        Color expected = Color.Lerp(new Color32(247, 232, 196, 255), new Color32(163, 51, 107, 255), .48f);
-        Assert.Equal(expected, game.Wheel.GetComponentsInChildren<RawImage>(false).Single(image => image.name == "Selection").color);
+        Assert.Equal(Selection(new Color32(163, 51, 107, 255)), game.Selection);
     }
 
     [Fact]
