@@ -76,7 +76,7 @@ internal sealed class NativePortraits : IDisposable
 
             // A studio cloned for another character or another scene handle is stale.
             if (studio != null && (owner != character ||
-                                   scene != (int)character.gameObject.scene.handle))
+                                   scene != character.gameObject.scene.handle))
             {
                 CloseStudio();
             }
@@ -111,7 +111,7 @@ internal sealed class NativePortraits : IDisposable
                 studio = new PassportStudio(passport, character.refs.customization.refs);
                 log.LogInfo($"Portrait face materials: {studio.FaceMaterials}");
                 owner = character;
-                scene = (int)character.gameObject.scene.handle;
+                scene = character.gameObject.scene.handle;
                 // A new studio gets a clean attempt list, so slots that failed before are tried
                 // again.
                 Array.Clear(attempted, 0, attempted.Length);
@@ -527,8 +527,8 @@ internal sealed class PassportStudio : IDisposable
             // Destroyed Unity objects compare equal to null here, yield no transform and pass.
             Transform? transform = value switch
             {
-                Component component when (UnityEngine.Object)component != null && (UnityEngine.Object)component.transform != null => component.transform,
-                GameObject gameObject when (UnityEngine.Object)gameObject != null => gameObject.transform,
+                Component component when component != null && component.transform != null => component.transform,
+                GameObject gameObject when gameObject != null => gameObject.transform,
                 _ => null
             };
             if (transform != null && !transform.IsChildOf(root))
@@ -539,7 +539,7 @@ internal sealed class PassportStudio : IDisposable
             }
         }
 
-        if (refs == null || (UnityEngine.Object)refs.transform == null || !refs.transform.IsChildOf(root))
+        if (refs == null || refs.transform == null || !refs.transform.IsChildOf(root))
         {
             throw new InvalidOperationException("External customization rig.");
         }

@@ -142,7 +142,7 @@ internal sealed class WheelRenderer : IDisposable
         if (!font) return;
         label.font = font;
         label.fontSharedMaterial = source && source.fontSharedMaterial
-            ? source.fontSharedMaterial : ((TMP_Asset)font).material;
+            ? source.fontSharedMaterial : font.material;
         label.fontStyle = source ? source.fontStyle : FontStyles.Normal;
         label.characterSpacing = source ? source.characterSpacing : 0f;
     }
