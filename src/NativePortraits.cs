@@ -187,7 +187,7 @@ internal sealed class NativePortraits : IDisposable
             throw new InvalidOperationException("Captured the same image as another stance.");
         }
 
-        var tile = new Texture2D(256, 256, TextureFormat.RGBA32, false);
+        var tile = new Texture2D(PortraitTile.IconSize, PortraitTile.IconSize, TextureFormat.RGBA32, false);
         try
         {
             tile.wrapMode = TextureWrapMode.Clamp;
@@ -633,7 +633,7 @@ internal sealed class PassportStudio : IDisposable
             animator.speed = 1f;
             for (int frame = 0; frame < 16; frame++)
             {
-                animator.Update(0.033333335f);
+                animator.Update(1f / 30f);
             }
 
             FrameScout();
