@@ -38,11 +38,11 @@ internal static class Stances
         if (local == null || view.ViewID <= 0 || view.Owner != local)
             return "Skipped selection because the local scout's network view is not ready.";
         // Clear this player's older buffered idle RPCs before buffering the new one.
-        bool cleared = PhotonNetwork.RemoveBufferedRPCs(view.ViewID, "SetCharacterIdle_RPC", new[] { local.ActorNumber });
+        bool cleared = PhotonNetwork.RemoveBufferedRPCs(view.ViewID, IdleProtocol.Message, new[] { local.ActorNumber });
         // If the older entries could not be removed, the RPC is sent unbuffered so stale entries
         // don't pile up.
         RpcTarget target = cleared ? RpcTarget.AllBuffered : RpcTarget.All;
-        view.RPC("SetCharacterIdle_RPC", target, index);
+        view.RPC(IdleProtocol.Message, target, index);
         return $"Sent idle {index} on owned view {view.ViewID} ({target}, cache replacement queued={cleared}).";
     }
 }
