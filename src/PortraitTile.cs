@@ -15,7 +15,7 @@ internal static class PortraitTile
     /// Tangent of the wedge's half-angle; a point must lie within 21.25° either side of the slot
     /// axis.
     /// </summary>
-    private static readonly double HalfAngle = Math.Tan(21.25 * Math.PI / 180);
+    private static readonly double HalfAngleTangent = Math.Tan(21.25 * Math.PI / 180);
 
     internal static bool InsideSlot(double x, double y, int slot)
     {
@@ -32,7 +32,7 @@ internal static class PortraitTile
         double along = SlotRadius + x * sin + y * cos;
         double across = x * cos - y * sin;
         double distance = along * along + across * across;
-        return distance >= 115 * 115 && distance <= 246 * 246 && Math.Abs(across) < along * HalfAngle;
+        return distance >= 115 * 115 && distance <= 246 * 246 && Math.Abs(across) < along * HalfAngleTangent;
     }
 
     private static int Brightness(Color32 pixel) => pixel.r + pixel.g + pixel.b;
