@@ -9,12 +9,10 @@ public enum TextWrappingModes { Normal }
 public enum TextOverflowModes { Ellipsis }
 public enum FontStyles { Normal }
 
-public class TMP_Asset : Object
+public sealed class TMP_FontAsset : Object
 {
     public Material material { get; set; }
 }
-
-public sealed class TMP_FontAsset : TMP_Asset { }
 
 public static class TMP_Settings
 {
