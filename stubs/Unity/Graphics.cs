@@ -238,8 +238,6 @@ public sealed class AnimatorControllerParameter
 
 public sealed class Animator : Behaviour
 {
-    private Dictionary<int, float> floats = new();
-
     /// <summary>The parameters of the animator's controller.</summary>
     public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
     public float speed { get; set; } = 1;
@@ -249,12 +247,11 @@ public sealed class Animator : Behaviour
 
     public static int StringToHash(string name) => name.GetHashCode();
 
-    /// <summary>Back to the controller's defaults, in a table of its own.</summary>
-    public void Rebind() => floats = new();
+    /// <summary>The stand-in has no clips to play, so resetting, setting parameters and advancing the pose change nothing.</summary>
+    public void Rebind() { }
 
-    public void SetFloat(int id, float value) => floats[id] = value;
+    public void SetFloat(int id, float value) { }
 
-    /// <summary>The stand-in has no clips to play, so advancing the pose changes nothing.</summary>
     public void Update(float deltaTime) { }
 }
 

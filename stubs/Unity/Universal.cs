@@ -21,12 +21,11 @@ public sealed class UniversalRenderPipeline : RenderPipeline
 
 public sealed class UniversalAdditionalCameraData : MonoBehaviour
 {
-    private int rendererIndex = -1;
-
     public bool renderPostProcessing { get; set; }
     public bool requiresDepthTexture { get; set; }
     public bool requiresColorTexture { get; set; }
     public ScriptableRenderer scriptableRenderer => null;
 
-    public void SetRenderer(int index) => rendererIndex = index;
+    /// <summary>No pipeline is current in the stand-in, so there is no renderer to pick.</summary>
+    public void SetRenderer(int index) { }
 }
