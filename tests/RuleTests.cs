@@ -83,7 +83,8 @@ public class RuleTests
         Assert.Throws<InvalidOperationException>(() => PortraitTile.Compose(dark, (Color32[])dark.Clone(), 0, out _));
         (dark, _) = Passes(new Color32(30, 20, 10, 255), default);
         PortraitTile.Compose(dark, (Color32[])dark.Clone(), 0, out _);
-        Assert.Equal(new byte[] { 30, 20, 10, 255 }, new[] { dark[256 * 512 + 256].r, dark[256 * 512 + 256].g, dark[256 * 512 + 256].b, dark[256 * 512 + 256].a });
+        Color32 centre = dark[256 * 512 + 256];
+        Assert.Equal(new byte[] { 30, 20, 10, 255 }, new[] { centre.r, centre.g, centre.b, centre.a });
         Assert.Equal(0, dark[0].a);
         var error = Assert.Throws<InvalidOperationException>(() => PortraitTile.Compose(new Color32[512 * 512], new Color32[512 * 512], 5, out _));
         Assert.StartsWith("Portrait slot 5: 0/262144 foreground pixels", error.Message);
